@@ -3,6 +3,110 @@ using System.Runtime.InteropServices;
 
 namespace Elrorex.FrmGrab
 {
+	/// <summary>
+	/// Opens the local grabber through the native library and hands its frames, grab parameters
+	/// and properties to the classes below. Structs go to native code by pointer, so their bytes
+	/// stay as laid out here.
+	/// </summary>
+	public class FrameGrabber
+	{
+		private IntPtr iHandle;
+
+		[DllImport ("frmgrab.dll")]
+		static extern IntPtr FrmGrabLocal_Open();
+
+		[DllImport ("frmgrab.dll")]
+		static extern void FrmGrab_Close(IntPtr aHandle);
+
+		[DllImport ("frmgrab.dll")]
+		static extern unsafe void FrmGrab_DetectVideoMode(IntPtr aHandle, V2U_VideoMode *aMode);
+
+		[DllImport ("frmgrab.dll")]
+		static extern unsafe V2U_GrabFrame2 *FrmGrab_Frame(IntPtr aHandle, UInt32 aPalette);
+
+		[DllImport ("frmgrab.dll")]
+		static extern unsafe void FrmGrab_Release(IntPtr aHandle, V2U_GrabFrame2 *aFrame);
+
+		[DllImport ("frmgrab.dll")]
+		static extern unsafe void FrmGrab_GetGrabParams(IntPtr aHandle, V2U_GrabParameters *aParams);
+
+		[DllImport ("frmgrab.dll")]
+		static extern unsafe Boolean FrmGrab_SetGrabParams(IntPtr aHandle, V2U_GrabParameters *aParams);
+
+		[DllImport ("frmgrab.dll")]
+		static extern unsafe Boolean FrmGrab_GetProperty(IntPtr aHandle, V2UPropertyKey aKey, V2UPropertyValue *aValue);
+
+		[DllImport ("frmgrab.dll")]
+		static extern unsafe Boolean FrmGrab_SetProperty(IntPtr aHandle, V2UPropertyKey aKey, V2UPropertyValue *aValue);
+
+		public FrameGrabber()
+		{
+			iHandle = FrmGrabLocal_Open();
+		}
+
+		public void Close()
+		{
+			if (iHandle != IntPtr.Zero)
+			{
+				FrmGrab_Close(iHandle);
+				iHandle = IntPtr.Zero;
+			}
+		}
+
+		public unsafe VideoMode DetectVideoMode()
+		{
+			V2U_VideoMode mode = new V2U_VideoMode();
+			FrmGrab_DetectVideoMode(iHandle, &mode);
+			return new VideoMode(mode);
+		}
+
+		/// <summary>
+		/// Grabs the whole picture in aPalette (16 = RGB565, 2048 = 24-bit RGB), or returns null
+		/// when no frame came.
+		/// </summary>
+		public unsafe Frame GrabFrame(UInt32 aPalette)
+		{
+			V2U_GrabFrame2 *frame = FrmGrab_Frame(iHandle, aPalette);
+			return frame == null ? null : new Frame(this, frame);
+		}
+
+		internal unsafe void ReleaseFrame(V2U_GrabFrame2 *aFrame)
+		{
+			FrmGrab_Release(iHandle, aFrame);
+		}
+
+		public unsafe GrabParams GetGrabParams()
+		{
+			GrabParams gp = new GrabParams();
+			fixed (V2U_GrabParameters *p = &gp.iGp)
+			{
+				FrmGrab_GetGrabParams(iHandle, p);
+			}
+			return gp;
+		}
+
+		public unsafe Boolean SetGrabParams(GrabParams aParams)
+		{
+			fixed (V2U_GrabParameters *p = &aParams.iGp)
+			{
+				return FrmGrab_SetGrabParams(iHandle, p);
+			}
+		}
+
+		public unsafe Boolean GetProperty(V2UPropertyKey aKey, ref V2UPropertyValue aValue)
+		{
+			fixed (V2UPropertyValue *p = &aValue)
+			{
+				return FrmGrab_GetProperty(iHandle, aKey, p);
+			}
+		}
+
+		public unsafe Boolean SetProperty(V2UPropertyKey aKey, V2UPropertyValue aValue)
+		{
+			return FrmGrab_SetProperty(iHandle, aKey, &aValue);
+		}
+	};
+
 	public class Frame
 	{
 		private unsafe V2U_GrabFrame2 *iFrame;
@@ -449,6 +553,76 @@ namespace Elrorex.FrmGrab
 
         [FieldOffset(12)]
         public Int32 nano;
+    };
+
+    [StructLayout(LayoutKind.Explicit)]
+    public struct V2U_VideoMode
+    {
+        [FieldOffset(0)]
+        public Int32 width;
+
+        [FieldOffset(4)]
+        public Int32 height;
+
+        /// <summary>
+        /// In thousandths of a hertz.
+        /// </summary>
+        [FieldOffset(8)]
+        public Int32 vfreq;
+    };
+
+    [StructLayout(LayoutKind.Explicit)]
+    public struct V2UVideoModeDescr
+    {
+        [FieldOffset(0)]
+        public Int32 width;
+
+        [FieldOffset(4)]
+        public Int32 height;
+
+        [FieldOffset(8)]
+        public Int32 vfreq;
+    };
+
+    [StructLayout(LayoutKind.Explicit)]
+    public struct V2U_GrabParameters
+    {
+        [FieldOffset(0)]
+        public UInt32 flags;
+
+        [FieldOffset(4)]
+        public Byte offset_r;
+
+        [FieldOffset(5)]
+        public Byte offset_g;
+
+        [FieldOffset(6)]
+        public Byte offset_b;
+
+        [FieldOffset(7)]
+        public Byte gain_r;
+
+        [FieldOffset(8)]
+        public Byte gain_g;
+
+        [FieldOffset(9)]
+        public Byte gain_b;
+    };
+
+    /// <summary>
+    /// The offsets are those of a 64-bit process, where pixbuf takes 8 bytes.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit)]
+    public unsafe struct V2U_GrabFrame2
+    {
+        [FieldOffset(0)]
+        public void *pixbuf;
+
+        [FieldOffset(8)]
+        public UInt32 palette;
+
+        [FieldOffset(12)]
+        public V2URect crop;
     };
 
     [StructLayout(LayoutKind.Explicit)]
