@@ -166,9 +166,8 @@ namespace Elrorex.FrmGrab
                     // but 1924 in the bitmap.
                     System.Drawing.Imaging.BitmapData bmpdata = iBitmap.LockBits(new System.Drawing.Rectangle(0, 0, iBitmap.Width, iBitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, iBitmap.PixelFormat);
 
-                    // The frame buffer is copied in one block, so this works only when the row
-                    // lengths match. Otherwise rows would drift, so the bitmap is dropped and null
-                    // is returned.
+                    // When the row lengths match, the frame buffer is copied in one block.
+                    // Otherwise it is copied row by row, so the rows don't drift.
                     if (bmpdata.Stride == stride)
                     {
                         memcpy(bmpdata.Scan0, new System.IntPtr(iFrame->pixbuf), size);
@@ -176,8 +175,11 @@ namespace Elrorex.FrmGrab
                     }
                     else
                     {
+                        for (int row = 0; row < iFrame->crop.height; row++)
+                        {
+                            memcpy(bmpdata.Scan0 + row * bmpdata.Stride, new System.IntPtr((byte*)iFrame->pixbuf + row * stride), stride);
+                        }
                         iBitmap.UnlockBits(bmpdata);
-                        iBitmap = null;
                     }
                 }
         	}

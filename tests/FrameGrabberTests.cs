@@ -68,8 +68,13 @@ namespace Elrorex.FrmGrab.Tests
             Assert.Same(bitmap, frame.GetBitmap());
 
             // 5 pixels of 3 bytes give rows of 15 bytes, which GDI+ pads to 16.
-            SetSignal(5, 1, DistinctColours(5));
-            Assert.Null(grabber.GrabFrame(2048).GetBitmap());
+            rgb = DistinctColours(10);
+            SetSignal(5, 2, rgb);
+            bitmap = grabber.GrabFrame(2048).GetBitmap();
+            for (int i = 0; i < 10; i++)
+            {
+                Assert.Equal(Color.FromArgb(rgb[3 * i], rgb[3 * i + 1], rgb[3 * i + 2]), bitmap.GetPixel(i % 5, i / 5));
+            }
 
             Environment.SetEnvironmentVariable("FRMGRAB_SIGNAL", null);
             Assert.Null(grabber.GrabFrame(2048));
