@@ -171,7 +171,6 @@ namespace Elrorex.FrmGrab
                     if (bmpdata.Stride == stride)
                     {
                         memcpy(bmpdata.Scan0, new System.IntPtr(iFrame->pixbuf), size);
-                        iBitmap.UnlockBits(bmpdata);
                     }
                     else
                     {
@@ -179,8 +178,8 @@ namespace Elrorex.FrmGrab
                         {
                             memcpy(bmpdata.Scan0 + row * bmpdata.Stride, new System.IntPtr((byte*)iFrame->pixbuf + row * stride), stride);
                         }
-                        iBitmap.UnlockBits(bmpdata);
                     }
+                    iBitmap.UnlockBits(bmpdata);
                 }
         	}
         	return iBitmap;
