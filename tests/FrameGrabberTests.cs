@@ -32,6 +32,14 @@ namespace Elrorex.FrmGrab.Tests
             return rgb;
         }
 
+        private static void AssertPixels(byte[] aRgb, int aWidth, Bitmap aBitmap)
+        {
+            for (int i = 0; i < aRgb.Length / 3; i++)
+            {
+                Assert.Equal(Color.FromArgb(aRgb[3 * i], aRgb[3 * i + 1], aRgb[3 * i + 2]), aBitmap.GetPixel(i % aWidth, i / aWidth));
+            }
+        }
+
         [Fact]
         public void DetectVideoModeGivesThePicturesModeOrNoSignal()
         {
@@ -61,20 +69,13 @@ namespace Elrorex.FrmGrab.Tests
             Frame frame = grabber.GrabFrame(2048);
             Bitmap bitmap = frame.GetBitmap();
             Assert.Equal(new Size(4, 2), bitmap.Size);
-            for (int i = 0; i < 8; i++)
-            {
-                Assert.Equal(Color.FromArgb(rgb[3 * i], rgb[3 * i + 1], rgb[3 * i + 2]), bitmap.GetPixel(i % 4, i / 4));
-            }
+            AssertPixels(rgb, 4, bitmap);
             Assert.Same(bitmap, frame.GetBitmap());
 
             // 5 pixels of 3 bytes give rows of 15 bytes, which GDI+ pads to 16.
             rgb = DistinctColours(10);
             SetSignal(5, 2, rgb);
-            bitmap = grabber.GrabFrame(2048).GetBitmap();
-            for (int i = 0; i < 10; i++)
-            {
-                Assert.Equal(Color.FromArgb(rgb[3 * i], rgb[3 * i + 1], rgb[3 * i + 2]), bitmap.GetPixel(i % 5, i / 5));
-            }
+            AssertPixels(rgb, 5, grabber.GrabFrame(2048).GetBitmap());
 
             Environment.SetEnvironmentVariable("FRMGRAB_SIGNAL", null);
             Assert.Null(grabber.GrabFrame(2048));
